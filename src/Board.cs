@@ -65,6 +65,32 @@ namespace GemSwap
 			set {invalidRect = value;}
 		}
 
+		public Board()
+		{
+			squares = new StoneColor[64];
+			images = new Bitmap(System.Reflection.Assembly.GetExecutingAssembly().
+				GetManifestResourceStream("GemSwap.Stones.png"));
+			offImage = new Bitmap(ImageDimension*8, ImageDimension*8);
+			offGraphics = Graphics.FromImage(offImage);
+			bounds = imageBounds = swapBounds = swapImageBounds = 
+				new Rectangle(0, 0, ImageDimension, ImageDimension);
+			random = new Random();
+			possibleMoves = new ArrayList();
+			selected = -1;
+			// The strip's corner is background; keying it out lets two swapping stones overlap.
+			backColor = images.GetPixel(0, 0);
+			backBrush = new SolidBrush(backColor);
+			imgAttr = new ImageAttributes();
+			imgAttr.SetColorKey(backColor, backColor);
+			// Offsets per swap step: [0] and [1] carry a stone onto its neighbour's cell, [2] and
+			// [3] move the two sideways in opposite directions, within the stone's 3-pixel margin.
+			swapSeries = new int[][] {
+				new int[] {0, 3, 7, 10, 13, 17, 20},
+				new int[] {0, -3, -7, -10, -13, -17, -20},
+				new int[] {0, 1, 2, 3, 2, 1, 0},
+				new int[] {0, -1, -2, -3, -2, -1, 0}};
+		}
+
 		/// <summary>
 		/// Starts a new game.
 		/// </summary>
@@ -146,6 +172,52 @@ namespace GemSwap
 		{
 			for(int pos = 0; pos < 64; pos++)
 				DrawStone(pos, selected == pos);
+		}
+
+		/// <summary>
+		/// Selects a stone, deselects it, or tells that the selected stone and pos make a move.
+		/// </summary>
+		/// <param name="pos">The position of the chosen stone.</param>
+		public ModifiedStatus Select(int pos)
+		{
+			if (selected == -1)
+			{
+				selected = pos;
+				DrawStone(pos, true);
+				invalidRect = bounds;
+				return ModifiedStatus.NeedRepaint;
+			}
+			if (selected == pos)
+			{
+				Unselect();
+				return ModifiedStatus.NeedRepaint;
+			}
+			return IsValidMove(selected, pos) ? ModifiedStatus.Swap : ModifiedStatus.NoChange;
+		}
+
+		public void Unselect()
+		{
+			DrawStone(selected, false);
+			invalidRect = bounds;
+			selected = -1;
+		}
+
+		/// <summary>
+		/// Paints one step of two stones swapping places on the off-screen surface.
+		/// </summary>
+		public void DrawSwap(int pos1, int pos2, int x1, int y1, int x2, int y2, int step)
+		{
+			offGraphics.FillRectangle(backBrush, invalidRect);
+			swapBounds.Location = new Point(ImageDimension*Col(pos1) + swapSeries[x1][step],
+				ImageDimension*Row(pos1) + swapSeries[y1][step]);
+			swapImageBounds.Location = new Point(ImageDimension*(int)squares[pos1], 0);
+			offGraphics.DrawImage(images, swapBounds, swapImageBounds.X, swapImageBounds.Y,
+				ImageDimension, ImageDimension, GraphicsUnit.Pixel, imgAttr);
+			swapBounds.Location = new Point(ImageDimension*Col(pos2) + swapSeries[x2][step],
+				ImageDimension*Row(pos2) + swapSeries[y2][step]);
+			swapImageBounds.Location = new Point(ImageDimension*(int)squares[pos2], 0);
+			offGraphics.DrawImage(images, swapBounds, swapImageBounds.X, swapImageBounds.Y,
+				ImageDimension, ImageDimension, GraphicsUnit.Pixel, imgAttr);
 		}
 
 		/// <summary>

@@ -16,6 +16,19 @@ namespace GemSwap
 		private StoneColor[] tail;
 		private Rectangle clearTail;
 
+		public FallingGroup(Board board, int index, int startPos, int stopPos,
+			StoneColor[] tail)
+		{
+			this.board = board;
+			this.index = index;
+			this.startPos = startPos;
+			this.stopPos = stopPos;
+			this.tail = tail;
+			falling = true;
+			clearTail = new Rectangle(Board.ImageDimension*Board.Col(stopPos), 0,
+				Board.ImageDimension, Board.ImageDimension);
+		}
+
 		/// <summary>
 		/// Changes the view of the group fall.
 		/// </summary>
