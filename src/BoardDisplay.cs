@@ -72,6 +72,12 @@ namespace GemSwap
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{}
 
+		// The arrow keys (Left to Down) move focus unless the board takes them as input keys.
+		protected override bool IsInputKey(Keys keyData)
+		{
+			return (keyData >= Keys.Left && keyData <= Keys.Down) || base.IsInputKey(keyData);
+		}
+
 		private void handleCursor(object sender, KeyEventArgs e)
 		{
 			if (!CanReceiveInput)
