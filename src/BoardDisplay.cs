@@ -247,19 +247,18 @@ namespace GemSwap
 
 		private void DoSwap()
 		{
-			tickLast = Environment.TickCount;
 			StoneColor temp;
 
 			for(step = 0; step < 7; step++)
 			{
+				tickLast = Environment.TickCount;
 				board.DrawSwap(pos1, pos2, x1, y1, x2, y2, step);
 
 				Invalidate(board.InvalidRect);
 				Update();
 				
 				// Each frame waits only for what is left of the pause, so that frames take about
-				// 70 ms; tickLast is set once before the loop, so once that time has passed later
-				// frames do not wait at all.
+				// 70 ms; tickLast is set at the start of each frame.
 				if ((tickPause = tickLast + pause - Environment.TickCount) > 0)
 					Thread.Sleep(tickPause);
 			}
@@ -402,10 +401,9 @@ namespace GemSwap
 
 		private void DoVanish()
 		{
-			tickLast = Environment.TickCount;
-
 			for(step = 0; step < 6; step++)
 			{
+				tickLast = Environment.TickCount;
 				foreach(int pos in vanishList)
 					board.DrawVanishStone(pos, step);
 
