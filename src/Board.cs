@@ -208,14 +208,15 @@ namespace GemSwap
 		public void DrawSwap(int pos1, int pos2, int x1, int y1, int x2, int y2, int step)
 		{
 			offGraphics.FillRectangle(backBrush, invalidRect);
-			swapBounds.Location = new Point(ImageDimension*Col(pos1) + swapSeries[x1][step],
-				ImageDimension*Row(pos1) + swapSeries[y1][step]);
-			swapImageBounds.Location = new Point(ImageDimension*(int)squares[pos1], 0);
-			offGraphics.DrawImage(images, swapBounds, swapImageBounds.X, swapImageBounds.Y,
-				ImageDimension, ImageDimension, GraphicsUnit.Pixel, imgAttr);
-			swapBounds.Location = new Point(ImageDimension*Col(pos2) + swapSeries[x2][step],
-				ImageDimension*Row(pos2) + swapSeries[y2][step]);
-			swapImageBounds.Location = new Point(ImageDimension*(int)squares[pos2], 0);
+			DrawSwapStone(pos1, swapSeries[x1][step], swapSeries[y1][step]);
+			DrawSwapStone(pos2, swapSeries[x2][step], swapSeries[y2][step]);
+		}
+
+		private void DrawSwapStone(int pos, int dx, int dy)
+		{
+			swapBounds.Location = new Point(ImageDimension*Col(pos) + dx,
+				ImageDimension*Row(pos) + dy);
+			swapImageBounds.Location = new Point(ImageDimension*(int)squares[pos], 0);
 			offGraphics.DrawImage(images, swapBounds, swapImageBounds.X, swapImageBounds.Y,
 				ImageDimension, ImageDimension, GraphicsUnit.Pixel, imgAttr);
 		}
