@@ -275,7 +275,7 @@ namespace GemSwap
 			InitVanish();
 		}
 
-		private void InitVanish()
+		private bool InitVanish()
 		{
 			vanishList.Clear();
 			// The bounds start inverted so that the first group found sets them; if no group is
@@ -373,8 +373,10 @@ namespace GemSwap
 				(maxCol-minCol+1)*20,
 				(maxRow-minRow+1)*20);
 
-			if (vanishList.Count > 0)
-				DoVanish();
+			if (vanishList.Count == 0)
+				return false;
+			DoVanish();
+			return true;
 		}
 
 		/// <summary>
@@ -519,8 +521,9 @@ namespace GemSwap
 			Invalidate();
 			Update();
 			// Newly fallen stones may form groups; InitVanish runs again and goes back through
-			// vanish and fall until no group is left.
-			InitVanish();
+			// vanish and fall until no group is left, and only that last fall checks for moves.
+			if (InitVanish())
+				return;
 			board.GeneratePossibleMoves();
 			if (board.PossibleMoves.Count == 0)
 				MessageBox.Show("No more moves!", 

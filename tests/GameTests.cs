@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -263,7 +264,10 @@ namespace GemSwap.Tests
 			LayOut(new[] {"wmrgbyow", "mrgbyowm", "rgbyowmr", "gbymwmrg",
 				"bmmwmrgb", "yowmrgby", "owmmgbyo", "wmrgbyow"});
 			SetRandom(new Sequence());
+			Stopwatch watch = Stopwatch.StartNew();
 			Press(Keys.D4, Keys.D5, Keys.Enter, Keys.Down, Keys.Enter);
+			// Each of the seven swap frames and six vanish frames shows for 70 ms.
+			Assert.True(watch.ElapsedMilliseconds >= 13 * 70);
 			// First group 30 and its fourth stone 20, second group 50.
 			Assert.Equal(100, display.Score);
 			Assert.Equal(new[] {"wwmbyyow", "mmrgbowm", "rrgrywmr", "ggbgomrg",
