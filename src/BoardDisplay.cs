@@ -93,13 +93,12 @@ namespace GemSwap
 				case Keys.D6:
 				case Keys.D7:
 				case Keys.D8:
-					// Digit keys set the column and then the row in turn; "1" is key code 49, and
-					// rows are counted from the bottom, so "1" as a row gives row 7 and "8" gives
-					// row 0.
+					// Digit keys set the column and then the row in turn; rows are counted from
+					// the bottom, so "1" as a row gives row 7 and "8" gives row 0.
 					if (onX)
-						cursor.Position = cursor.Position/8*8 + (e.KeyValue-49);
+						cursor.Position = cursor.Position/8*8 + (e.KeyCode - Keys.D1);
 					else
-						cursor.Position = (56 - e.KeyValue)*8 
+						cursor.Position = (Keys.D8 - e.KeyCode)*8 
 							+ cursor.Position % 8;
 					Refresh();
 					onX = !onX;
