@@ -51,7 +51,7 @@ namespace GemSwap
 		public BoardDisplay(MainForm form)
 		{
 			this.form = form;
-			Size = new Size(20*8, 20*8);
+			Size = new Size(Board.ImageDimension*8, Board.ImageDimension*8);
 			board = new Board();
 			board.NewGame();
 			cursor = new ScreenCursor();
@@ -110,9 +110,9 @@ namespace GemSwap
 						// The cursor repaints only the old and new cells, a 20 by 40 strip that
 						// starts at the upper of the two cells.
 						Invalidate(new Rectangle(
-							20*(cursor.Position%8), 
-							20*(cursor.Position/8),
-							20, 40));
+							Board.ImageDimension*(cursor.Position%8), 
+							Board.ImageDimension*(cursor.Position/8),
+							Board.ImageDimension, 2*Board.ImageDimension));
 						Update();
 						onX = true;
 					}
@@ -122,9 +122,9 @@ namespace GemSwap
 					{
 						cursor.Position += 8;
 						Invalidate(new Rectangle(
-							20*(cursor.Position%8), 
-							20*(cursor.Position/8-1),
-							20, 40));
+							Board.ImageDimension*(cursor.Position%8), 
+							Board.ImageDimension*(cursor.Position/8-1),
+							Board.ImageDimension, 2*Board.ImageDimension));
 						Update();
 						onX = true;
 					}
@@ -134,9 +134,9 @@ namespace GemSwap
 					{
 						cursor.Position -= 1;
 						Invalidate(new Rectangle(
-							20*(cursor.Position%8), 
-							20*(cursor.Position/8),
-							40, 20));
+							Board.ImageDimension*(cursor.Position%8), 
+							Board.ImageDimension*(cursor.Position/8),
+							2*Board.ImageDimension, Board.ImageDimension));
 						Update();
 						onX = true;
 					}
@@ -146,9 +146,9 @@ namespace GemSwap
 					{
 						cursor.Position += 1;
 						Invalidate(new Rectangle(
-							20*((cursor.Position-1)%8), 
-							20*(cursor.Position/8),
-							40, 20));
+							Board.ImageDimension*((cursor.Position-1)%8), 
+							Board.ImageDimension*(cursor.Position/8),
+							2*Board.ImageDimension, Board.ImageDimension));
 						Update();
 						onX = true;
 					}
@@ -221,8 +221,9 @@ namespace GemSwap
 			{
 				// horisontal swap
 				board.InvalidRect = new Rectangle(
-					Math.Min(Board.Col(pos1), Board.Col(pos2)) * 20, 
-					Board.Row(pos1) * 20, 40, 20);
+					Math.Min(Board.Col(pos1), Board.Col(pos2)) * Board.ImageDimension, 
+					Board.Row(pos1) * Board.ImageDimension,
+					2*Board.ImageDimension, Board.ImageDimension);
 				x1 = 0;
 				y1 = 2;
 				x2 = 1;
@@ -231,8 +232,9 @@ namespace GemSwap
 			else
 			{
 				// vertical swap
-				board.InvalidRect = new Rectangle(Board.Col(pos1) * 20, 
-					Math.Min(Board.Row(pos1), Board.Row(pos2)) * 20, 20, 40);
+				board.InvalidRect = new Rectangle(Board.Col(pos1) * Board.ImageDimension, 
+					Math.Min(Board.Row(pos1), Board.Row(pos2)) * Board.ImageDimension,
+					Board.ImageDimension, 2*Board.ImageDimension);
 				x1 = 3;
 				y1 = 0;
 				x2 = 2;
@@ -367,10 +369,10 @@ namespace GemSwap
 			}
 
 			board.InvalidRect = new Rectangle(
-				minCol*20, 
-				minRow*20, 
-				(maxCol-minCol+1)*20,
-				(maxRow-minRow+1)*20);
+				minCol*Board.ImageDimension, 
+				minRow*Board.ImageDimension, 
+				(maxCol-minCol+1)*Board.ImageDimension,
+				(maxRow-minRow+1)*Board.ImageDimension);
 
 			if (vanishList.Count == 0)
 				return false;
@@ -422,9 +424,9 @@ namespace GemSwap
 		{
 			fallingList.Clear();
 			board.InvalidRect = new Rectangle(
-				minCol*20, 0, 
-				(maxCol-minCol+1)*20,
-				(maxRow+1)*20);
+				minCol*Board.ImageDimension, 0, 
+				(maxCol-minCol+1)*Board.ImageDimension,
+				(maxRow+1)*Board.ImageDimension);
 			// Each column in the changed area is walked upward from maxRow; every gap of count
 			// cells becomes a FallingGroup that moves the stones above it down by count rows.
 			int 
@@ -501,7 +503,7 @@ namespace GemSwap
 			
 			// The fall moves 10 pixels per frame until the longest drop, maxIndex cells of 20
 			// pixels each, has been covered.
-			for(step = 0; step <= maxIndex*20; step += 10)
+			for(step = 0; step <= maxIndex*Board.ImageDimension; step += 10)
 			{
 				foreach(FallingGroup group in fallingList)
 					group.Falls(step);

@@ -39,9 +39,9 @@ namespace GemSwap
 			{
 				// delta is capped at the group's own drop distance, so shorter groups stop while
 				// longer ones keep falling.
-				if (delta >= index*20)
+				if (delta >= index*Board.ImageDimension)
 				{
-					delta = index*20;
+					delta = index*Board.ImageDimension;
 					falling = false;
 				}
 				if (tail != null)
@@ -58,7 +58,7 @@ namespace GemSwap
 				{
 					clearTail.Y = ((tail==null) ? 
 						Board.Row(stopPos)
-						: -tail.Length)*20 
+						: -tail.Length)*Board.ImageDimension 
 						+this.delta;
 					board.ClearTail(clearTail);
 				}

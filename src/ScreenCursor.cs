@@ -28,20 +28,22 @@ namespace GemSwap
 		{
 			// The cursor draws eight bars of length 6 and thickness 2 that form an L in each
 			// corner of the 20-pixel cell.
-			x = (Position % 8) * 20;
-			y = (Position / 8) * 20;
+			x = (Position % 8) * Board.ImageDimension;
+			y = (Position / 8) * Board.ImageDimension;
 			// fill top left corner
 			g.FillRectangle(brush, x, y, width, length);
 			g.FillRectangle(brush, x + width, y, length - width, width);
 			//fill top right corner
-			g.FillRectangle(brush, x + 20 - width, y, width, length);
-			g.FillRectangle(brush, x + 20 - length, y, length - width, width);
+			g.FillRectangle(brush, x + Board.ImageDimension - width, y, width, length);
+			g.FillRectangle(brush, x + Board.ImageDimension - length, y, length - width, width);
 			// fill bottom left corner
-			g.FillRectangle(brush, x, y + 20 - length, width, length);
-			g.FillRectangle(brush, x + width, y + 20 - width, length - width, width);
+			g.FillRectangle(brush, x, y + Board.ImageDimension - length, width, length);
+			g.FillRectangle(brush, x + width, y + Board.ImageDimension - width, length - width, width);
 			// fill bottom right corner
-			g.FillRectangle(brush, x + 20 - width, y + 20 - length, width, length);
-			g.FillRectangle(brush, x + 20 - length, y + 20 - width, length - width, width);
+			g.FillRectangle(brush, x + Board.ImageDimension - width,
+				y + Board.ImageDimension - length, width, length);
+			g.FillRectangle(brush, x + Board.ImageDimension - length,
+				y + Board.ImageDimension - width, length - width, width);
 		}
 	}
 }
