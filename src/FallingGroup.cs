@@ -56,9 +56,7 @@ namespace GemSwap
 				}
 				else
 				{
-					clearTail.Y = ((tail==null) ? 
-						Board.Row(stopPos)
-						: -tail.Length)*Board.ImageDimension 
+					clearTail.Y = Board.Row(stopPos)*Board.ImageDimension 
 						+this.delta;
 					board.ClearTail(clearTail);
 				}
