@@ -151,14 +151,14 @@ namespace GemSwap
 		/// <summary>
 		/// Generates a tail of random stones.
 		/// </summary>
-		/// <param name="no">Number of stones.</param>
+		/// <param name="count">Number of stones.</param>
 		/// <returns>An array of the generated stones.</returns>
-		public StoneColor[] GenerateTail(int no)
+		public StoneColor[] GenerateTail(int count)
 		{
 			// A tail holds no colour constraints, so new stones that fall in can form matches that
 			// cascade.
-			StoneColor [] tail = new StoneColor[no];
-			for(int index = 0; index < no; index++)
+			StoneColor [] tail = new StoneColor[count];
+			for(int index = 0; index < count; index++)
 			{
 				tail[index] = (StoneColor)random.Next(7);
 			}

@@ -18,7 +18,7 @@ namespace GemSwap
 		private int pos1, pos2;
 		private int x1, y1, x2, y2;
 		private int minCol, maxCol, minRow, maxRow;
-		private int maxIndex;
+		private int maxDrop;
 		private int tickLast, tickPause, pause = 70;
 		private ArrayList vanishList;
 		private ArrayList fallingList;
@@ -434,7 +434,7 @@ namespace GemSwap
 				count, startPos, stopPos;
 			StoneColor[] tail;
 
-			maxIndex = 0;
+			maxDrop = 0;
 			while (Board.Col(pos) <= maxCol)
 			{
 				while (Board.Row(pos) >= minRow && 
@@ -487,7 +487,7 @@ namespace GemSwap
 						}
 						fallingList.Add(new FallingGroup(board, count, 
 							startPos, stopPos, tail));
-						maxIndex = Math.Max(maxIndex, count);
+						maxDrop = Math.Max(maxDrop, count);
 					}
 				}
 				if (Board.Col(pos) == 7) 
@@ -501,9 +501,9 @@ namespace GemSwap
 		{
 			tickLast = Environment.TickCount;
 			
-			// The fall moves 10 pixels per frame until the longest drop, maxIndex cells of 20
+			// The fall moves 10 pixels per frame until the longest drop, maxDrop cells of 20
 			// pixels each, has been covered.
-			for(step = 0; step <= maxIndex*Board.ImageDimension; step += 10)
+			for(step = 0; step <= maxDrop*Board.ImageDimension; step += 10)
 			{
 				foreach(FallingGroup group in fallingList)
 					group.Falls(step);

@@ -8,7 +8,7 @@ namespace GemSwap
 	public class FallingGroup
 	{
 		private Board board;
-		private int index;
+		private int drop;
 		private int startPos;
 		private int stopPos;
 		private int delta;
@@ -16,11 +16,11 @@ namespace GemSwap
 		private StoneColor[] tail;
 		private Rectangle clearTail;
 
-		public FallingGroup(Board board, int index, int startPos, int stopPos,
+		public FallingGroup(Board board, int drop, int startPos, int stopPos,
 			StoneColor[] tail)
 		{
 			this.board = board;
-			this.index = index;
+			this.drop = drop;
 			this.startPos = startPos;
 			this.stopPos = stopPos;
 			this.tail = tail;
@@ -39,9 +39,9 @@ namespace GemSwap
 			{
 				// delta is capped at the group's own drop distance, so shorter groups stop while
 				// longer ones keep falling.
-				if (delta >= index*Board.ImageDimension)
+				if (delta >= drop*Board.ImageDimension)
 				{
-					delta = index*Board.ImageDimension;
+					delta = drop*Board.ImageDimension;
 					falling = false;
 				}
 				if (tail != null)
@@ -76,7 +76,7 @@ namespace GemSwap
 			// The loop runs from the bottom up, so each stone is copied into its cell below before
 			// anything above it is moved.
 			for(int pos = startPos; pos >= stopPos; pos -=8 )
-				board.Squares[pos+(index << 3)] = board.Squares[pos];
+				board.Squares[pos+(drop << 3)] = board.Squares[pos];
 			if (tail != null)
 			{
 				for(int i = 0; i < tail.Length; i++)
